@@ -10,13 +10,14 @@ namespace AlreZo.Tests
 {
     static class Site
     {
-        static readonly string Example = FindExample();
+        public static readonly string Root = FindRoot();
+        static readonly string Example = Path.Combine(Root, "example");
 
-        static string FindExample()
+        static string FindRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "example", "Host.csproj"))) dir = Path.GetDirectoryName(dir);
-            return Path.Combine(dir, "example");
+            return dir;
         }
 
         /// <summary>Renders a page holding one map part with the given attributes, after the page's own code in Page_Init.</summary>
