@@ -12,10 +12,7 @@ namespace AlreZo.Tests
 
         static string WithGeocoder(Func<string> render)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Site.Root, "stubs", "Geocoder", "bin", "Geocoder.exe") + "\" 8765");
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            using (Process geocoder = Process.Start(start))
+            using (Process geocoder = Site.Mono("\"" + Path.Combine(Site.Root, "stubs", "Geocoder", "bin", "Geocoder.exe") + "\" 8765"))
             {
                 try
                 {

@@ -47,10 +47,7 @@ namespace AlreZo.Tests
             try
             {
                 if (prepare != null) prepare(site);
-                ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(site, "bin", "Host.exe") + "\" \"" + site + "\" " + page + " \"" + query + "\"");
-                start.UseShellExecute = false;
-                start.RedirectStandardOutput = true;
-                using (Process runner = Process.Start(start))
+                using (Process runner = Mono("\"" + Path.Combine(site, "bin", "Host.exe") + "\" \"" + site + "\" " + page + " \"" + query + "\""))
                 {
                     string html = runner.StandardOutput.ReadToEnd();
                     runner.WaitForExit();
@@ -59,6 +56,15 @@ namespace AlreZo.Tests
                 }
             }
             finally { Directory.Delete(site, true); }
+        }
+
+        /// <summary>Starts a program under mono, with its output to be read.</summary>
+        public static Process Mono(string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            return Process.Start(start);
         }
 
         static void CopyFiles(string from, string to)
