@@ -33,10 +33,5 @@ public class WebPartManager
 [AttributeUsage(AttributeTargets.Method)]
 public class ConnectionConsumerAttribute : Attribute
 {
-    public ConnectionConsumerAttribute(string displayName)
-    {
-        DisplayName = displayName;
-    }
-
-    public string DisplayName { get; private set; }
+    public ConnectionConsumerAttribute(string displayName) { }
 }
