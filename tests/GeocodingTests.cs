@@ -10,7 +10,7 @@ namespace AlreZo.Tests
     {
         const string Part = "GoogleAPIKey=\"TESTKEY\" Interactive=\"false\" Address=\"Bundesplatz 3, Bern\" Zoom=\"16\" MapWidth=\"400\" MapHeight=\"250\" MapType=\"satellite\"";
 
-        static string WithGeocoder(Func<string> render)
+        static T WithGeocoder<T>(Func<T> render)
         {
             using (Process geocoder = Site.Mono("\"" + Path.Combine(Site.Root, "stubs", "Geocoder", "bin", "Geocoder.exe") + "\" 8765"))
             {
@@ -30,12 +30,11 @@ namespace AlreZo.Tests
         [Fact]
         public void KnownAddressesGiveTheirStaticMaps()
         {
-            string html = WithGeocoder(() => Site.Render(Part));
+            string[] pages = WithGeocoder(() => new[] { Site.Render(Part), Site.Render(Part, "address=Paradeplatz%208,%20Z%C3%BCrich") });
             Assert.Contains("<a href='http://maps.google.com/maps?q=46.946694,7.444146' title='go to maps.google.com..' target=_blank>"
                 + "<img src='http://maps.googleapis.com/maps/api/staticmap?center=46.946694,7.444146&zoom=16&size=400x250"
-                + "&markers=color:red|label:.|46.946694,7.444146&maptype=satellite&key=TESTKEY&sensor=false'", html);
-            html = WithGeocoder(() => Site.Render(Part, "address=Paradeplatz%208,%20Z%C3%BCrich"));
-            Assert.Contains("staticmap?center=47.369741,8.539013&", html);
+                + "&markers=color:red|label:.|46.946694,7.444146&maptype=satellite&key=TESTKEY&sensor=false'", pages[0]);
+            Assert.Contains("staticmap?center=47.369741,8.539013&", pages[1]);
         }
 
         [Fact]
