@@ -646,7 +646,7 @@ namespace AlreZo
 
                 if (string.IsNullOrEmpty(options)) addrLine += "?v=3";     // mandatory
                 else addrLine = addrLine + "?" + options;
-                if (!string.IsNullOrEmpty(GAPIKey)) addrLine += "&key=" + GAPIKey;
+                if (!string.IsNullOrEmpty(GAPIKey)) addrLine += "&key=" + HttpUtility.UrlEncode(GAPIKey);
 
                 mapCode += "<script src='" + addrLine + "' type='text/javascript'></script>\n";
                 mapCode += "<script type=\"text/javascript\">";
@@ -837,7 +837,7 @@ namespace AlreZo
                     lit += "&zoom=" + myZoom + "&size=" + this._MapWidth + "x" + this._MapHeight;
                     lit += "&markers=color:red|label:.|" + lat + "," + lon;
                     lit += "&maptype=" + _MapType;                    
-                    if (!string.IsNullOrEmpty(GAPIKey)) lit += "&key=" + GAPIKey;
+                    if (!string.IsNullOrEmpty(GAPIKey)) lit += "&key=" + HttpUtility.UrlEncode(GAPIKey);
                     lit += "&sensor=false' border=0 vspace=1 hspace=3 /></a>";
                 }
 

@@ -84,9 +84,11 @@ namespace AlreZo.Tests
         [Fact]
         public void QueryStringHeaderIsEncodedAndItsGoogleKeyIsUsed()
         {
-            string html = Site.Render(Key + "Address=\"Bern\"", "header=%3Ci%3EBern%3C/i%3E&googlekey=QUERYKEY");
+            string html = Site.Render(Key + "Address=\"Bern\"", "header=%3Ci%3EBern%3C/i%3E&googlekey=QUERY%20KEY");
             Assert.Contains("&lt;i&gt;Bern&lt;/i&gt;<style>", html);
-            Assert.Contains("js?v=3&key=QUERYKEY'", html);
+            Assert.Contains("js?v=3&key=QUERY+KEY'", html);
+            html = Site.Render(Key + "Interactive=\"false\" Address=\"\" Latitude=\"46.5\" Longitude=\"7.5\"", "googlekey=QUERY%20KEY");
+            Assert.Contains("&maptype=roadmap&key=QUERY+KEY&sensor=false'", html);
         }
 
         [Fact]
