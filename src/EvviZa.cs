@@ -552,7 +552,7 @@ namespace AlreZo
                                         {
                                             lfValue = string.Format("{0:d}",TestDate);
                                         }
-                                        fieldTemplate = fieldTemplate.Replace("{" + prop.DisplayName + "}", lfValue);
+                                        fieldTemplate = fieldTemplate.Replace("{" + prop.DisplayName + "}", HttpUtility.HtmlEncode(lfValue));
                                     }
                                     break;
                             }

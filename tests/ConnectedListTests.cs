@@ -23,16 +23,16 @@ namespace AlreZo.Tests
             Assert.Contains("<div class=AEGMHeader style='width:100%;margin-bottom:4px'><b>Head office</b>, Bundesplatz 3, Bern<br/>Phone +41 31 322 21 11", html);
             html = Site.Run("List.aspx", "ID=2");
             Assert.Contains("codeAddressAEGmapCanvas_1('Paradeplatz 8,Zürich');", html);
-            Assert.Contains("<b>Zurich office</b>, Paradeplatz 8, Zürich<br/>Phone +41 44 333 11 11", html);
+            Assert.Contains("<b>Zurich office</b>, Paradeplatz 8, Z&#252;rich<br/>Phone +41 44 333 11 11", html);
         }
 
         [Fact]
         public void FieldTemplateShowsDatesLookupsAndUrls()
         {
-            string html = RenderList("Address=\"Street\" FieldTemplate=\"{Opened}|{Manager}|{Website}|{Fax}|end/style=color:red\"",
-                "ID|Street|Opened|Manager|Website\n1|Bundesplatz 3|2009-03-02|3;#Anna Meier|http://offices.example/bern, Bern office");
+            string html = RenderList("Address=\"Street\" FieldTemplate=\"{Opened}|{Manager}|{Website}|{Fax}|{Contact}|end/style=color:red\"",
+                "ID|Street|Opened|Manager|Website|Contact\n1|Bundesplatz 3|2009-03-02|3;#Anna Meier|http://offices.example/bern, Bern office|Reception <bern@offices.example>");
             Assert.Contains("<div class=AEGMHeader style='width:300px;color:red'>" + string.Format("{0:d}", new DateTime(2009, 3, 2))
-                + "|Anna Meier|http://offices.example/bern||end</div>", html);
+                + "|Anna Meier|http://offices.example/bern||Reception &lt;bern@offices.example&gt;|end</div>", html);
         }
 
         [Fact]
