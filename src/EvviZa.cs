@@ -712,7 +712,15 @@ namespace AlreZo
                     string[] polyPoints = polygon.Split(';');
                     for (int pp = 0; pp < polyPoints.Length; pp++)
                     {
-                        mapCode += "  new google.maps.LatLng(" + polyPoints[pp] + ")";
+                        // only numbers go into the script: a coordinate that is none is NaN
+                        string[] polyLatLng = polyPoints[pp].Split(',');
+                        for (int cc = 0; cc < polyLatLng.Length; cc++)
+                        {
+                            double coordinate;
+                            if (!double.TryParse(polyLatLng[cc], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out coordinate)) coordinate = double.NaN;
+                            polyLatLng[cc] = coordinate.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        }
+                        mapCode += "  new google.maps.LatLng(" + string.Join(",", polyLatLng) + ")";
                         if (pp < polyPoints.Length - 1) mapCode += ",";
                         mapCode += "\n";
                     }

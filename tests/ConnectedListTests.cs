@@ -43,6 +43,8 @@ namespace AlreZo.Tests
             Assert.Contains("  new google.maps.LatLng(46.1,7.1),\n  new google.maps.LatLng(46.2,7.2),\n  new google.maps.LatLng(46.3,7.1)\n  ];", html);
             Assert.Contains("polyPathAEGmapCanvas_1.setMap(mapAEGmapCanvas_1);", html);
             Assert.Contains("var marker = new google.maps.Marker({ position: latlng", html);
+            html = RenderList("Address=\"\"", "ID|Polygon\n1|46.1,7.1;see site plan");
+            Assert.Contains("  new google.maps.LatLng(46.1,7.1),\n  new google.maps.LatLng(NaN)\n  ];", html);
         }
 
         [Fact]
