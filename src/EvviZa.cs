@@ -432,10 +432,10 @@ namespace AlreZo
             }
 
 
-            int ii = -1;
+            int ii = 0;
             do
             {
-                ii = address.IndexOf("{");
+                ii = address.IndexOf("{", ii);
                 if (ii >= 0)
                 {
                     int jj = address.IndexOf("}", ii + 1);
@@ -443,6 +443,7 @@ namespace AlreZo
                     string param = address.Substring(ii + 1, jj - ii - 1);
                     string paramVal = System.Web.HttpContext.Current.Request.QueryString[param];
                     address = address.Substring(0, ii) + paramVal + address.Substring(jj + 1);
+                    ii += (paramVal ?? "").Length;       // go on after the value: it is not searched for placeholders
                     if (trace) lit += "<br>QS:" + HttpUtility.HtmlEncode(param + "/" + paramVal + "/" + address);           // trace
                 }
 

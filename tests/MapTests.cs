@@ -34,6 +34,7 @@ namespace AlreZo.Tests
             string parts = Key + "Address=\"{street}, {city}\"";
             Assert.Contains("codeAddressAEGmapCanvas_1('Bundesplatz 3, Bern');", Site.Render(parts, "street=Bundesplatz%203&city=Bern"));
             Assert.Contains("codeAddressAEGmapCanvas_1('Paradeplatz 8, Zurich');", Site.Render(parts, "address=Paradeplatz%208,%20Zurich"));
+            Assert.Contains("codeAddressAEGmapCanvas_1('{street}, Bern');", Site.Render(parts, "street=%7Bstreet%7D&city=Bern"));
         }
 
         [Fact]
