@@ -178,7 +178,7 @@ namespace AlreZo
         protected override void OnInit(EventArgs e)
         {
             string ua="";
-            if (Page.Request.QueryString["AEdisabled"] == "1" || this.Title.EndsWith("/disabled")) return;       // don't do anything when web part is disabled
+            if (Page.Request.QueryString["AEdisabled"] == "1" || this.Title.EndsWith("/disabled")) { base.OnInit(e); return; }       // don't do anything else when web part is disabled
             dmp += "<li><b>OnInit</b>";
             try
             {
