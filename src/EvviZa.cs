@@ -616,7 +616,7 @@ namespace AlreZo
 
             // ==== check for non-interactive mode ============
             //  ---- revert to old iframe embed mode if needed ---------
-            if (string.IsNullOrEmpty(_GoogleAPIKey))
+            if (string.IsNullOrEmpty(GAPIKey))
             {
                 string src = "https://maps.google.com/maps?q=" + HttpUtility.UrlEncode(address) + "&ie=UTF8&iwloc=&output=embed";
                 if (!string.IsNullOrEmpty(myZoom))
