@@ -844,7 +844,7 @@ namespace AlreZo
                     lit += "<img src='http" + https + "://maps.googleapis.com/maps/api/staticmap";
                     lit += "?center=" + myLat + "," + myLon;
                     lit += "&zoom=" + myZoom + "&size=" + this._MapWidth + "x" + this._MapHeight;
-                    lit += "&markers=color:red|label:.|" + lat + "," + lon;
+                    lit += "&markers=color:red|label:.|" + myLat + "," + myLon;
                     lit += "&maptype=" + _MapType;                    
                     if (!string.IsNullOrEmpty(GAPIKey)) lit += "&key=" + HttpUtility.UrlEncode(GAPIKey);
                     lit += "&sensor=false' border=0 vspace=1 hspace=3 /></a>";
@@ -856,7 +856,7 @@ namespace AlreZo
                 // Show a hyperlink for the directions as popup window
                 string directionsURL="http://maps.google.com/maps?f=d";
                 if (!string.IsNullOrEmpty(address)) directionsURL += "&daddr=" + HttpUtility.UrlEncode(address);
-                else directionsURL += "&ll=" + lat + "," + lon;
+                else directionsURL += "&ll=" + lat.ToString().Replace(",", ".") + "," + lon.ToString().Replace(",", ".");
                 string directions = "<a class=AEGMdirlink href='javascript:' onClick=\"javascript:window.open('"+ directionsURL +"','Directions','toolbar,scrollbars,resizable,menubar,width=790,height=580,top=20,left=20')\">" + directionsLabel + "</a>";
                 if (fieldTemplate.Contains("[getdirections]")) fieldTemplate = fieldTemplate.Replace("[getdirections]", directions);
                 else lit += "<br/>" + directions;
