@@ -788,7 +788,7 @@ namespace AlreZo
                     try
                     {
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http" + https + "://maps.googleapis.com/maps/api/geocode/xml?address=" +
-                            address.Replace("&", "%26") + "&sensor=false");
+                            Uri.EscapeDataString(address) + "&sensor=false");
                         WebResponse response = request.GetResponse();
                         System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream());
                         xml = sr.ReadToEnd();
