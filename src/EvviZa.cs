@@ -260,30 +260,29 @@ namespace AlreZo
 
             string directionsLabel = "Get Directions";
 
-            string options0 = _Options;
-            foreach (string option in options0.Split('|'))
+            foreach (string option in _Options.Split('|'))
             {
-                string optionValue = option;
-                string opt = "";
-                int jj = optionValue.IndexOf("=");
-                if (jj > 0)
+                string optionName = option;
+                string optionValue = "";
+                int equalsIndex = optionName.IndexOf("=");
+                if (equalsIndex > 0)
                 {
-                    opt = optionValue.Substring(jj + 1);
-                    optionValue = optionValue.Substring(0, jj);
+                    optionValue = optionName.Substring(equalsIndex + 1);
+                    optionName = optionName.Substring(0, equalsIndex);
                 }
-                switch (optionValue.ToLower())
+                switch (optionName.ToLower())
                 {
-                    case "parameter": options += opt; break;
-                    case "key": GAPIKey = opt; break;
-                    case "https": if (opt == "1") { https = "s"; } break;
-                    case "header": header = opt; break;
-                    case "footer": footer = opt; break;
-                    case "css": css = opt; break;
-                    case "directions": directionsLabel = opt; break;
-                    case "trace": trace = opt == "1"; break;
+                    case "parameter": options += optionValue; break;
+                    case "key": GAPIKey = optionValue; break;
+                    case "https": if (optionValue == "1") { https = "s"; } break;
+                    case "header": header = optionValue; break;
+                    case "footer": footer = optionValue; break;
+                    case "css": css = optionValue; break;
+                    case "directions": directionsLabel = optionValue; break;
+                    case "trace": trace = optionValue == "1"; break;
                 }
-                dmp += "<li>Option " + optionValue + "=" + opt;
-            };
+                dmp += "<li>Option " + optionName + "=" + optionValue;
+            }
             bool wpConfig = (System.Web.HttpContext.Current.Request.QueryString["wp"] != null);
 
             int SPmajor = SPFarm.Local.BuildVersion.Major;
