@@ -422,12 +422,12 @@ namespace AlreZo
 
             string fieldTemplate = _FieldTemplate;
 
-            string info = "";
+            string templateStyle = "";
             if (fieldTemplate.Contains("/style="))
             {
-                int yy = fieldTemplate.IndexOf("/style=");
-                info = fieldTemplate.Substring(yy + 7);
-                fieldTemplate = fieldTemplate.Substring(0, yy);
+                int styleIndex = fieldTemplate.IndexOf("/style=");
+                templateStyle = fieldTemplate.Substring(styleIndex + 7);
+                fieldTemplate = fieldTemplate.Substring(0, styleIndex);
             }
 
 
@@ -862,7 +862,7 @@ namespace AlreZo
             }
             if (!string.IsNullOrEmpty(fieldTemplate))
             {
-                lit = "<div class=AEGMHeader style='width:" + wdth + ";" + info + "'>" + fieldTemplate + "</div>" + lit;
+                lit = "<div class=AEGMHeader style='width:" + wdth + ";" + templateStyle + "'>" + fieldTemplate + "</div>" + lit;
             }
             if (!String.IsNullOrEmpty(header))
             {
