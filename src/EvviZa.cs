@@ -431,22 +431,22 @@ namespace AlreZo
             }
 
 
-            int ii = 0;
+            int paramStart = 0;
             do
             {
-                ii = address.IndexOf("{", ii);
-                if (ii >= 0)
+                paramStart = address.IndexOf("{", paramStart);
+                if (paramStart >= 0)
                 {
-                    int jj = address.IndexOf("}", ii + 1);
-                    if (jj <= 0) break;
-                    string param = address.Substring(ii + 1, jj - ii - 1);
+                    int paramEnd = address.IndexOf("}", paramStart + 1);
+                    if (paramEnd <= 0) break;
+                    string param = address.Substring(paramStart + 1, paramEnd - paramStart - 1);
                     string paramVal = System.Web.HttpContext.Current.Request.QueryString[param];
-                    address = address.Substring(0, ii) + paramVal + address.Substring(jj + 1);
-                    ii += (paramVal ?? "").Length;       // go on after the value: it is not searched for placeholders
+                    address = address.Substring(0, paramStart) + paramVal + address.Substring(paramEnd + 1);
+                    paramStart += (paramVal ?? "").Length;       // go on after the value: it is not searched for placeholders
                     if (trace) lit += "<br>QS:" + HttpUtility.HtmlEncode(param + "/" + paramVal + "/" + address);           // trace
                 }
 
-            } while (ii >= 0);
+            } while (paramStart >= 0);
 
             // --------
             if (trace) dmp += "<li>Address=" + HttpUtility.HtmlEncode(address);
