@@ -457,8 +457,8 @@ namespace AlreZo
             if (zoomParam != null && int.TryParse(zoomParam, out zoomValue)) myZoom = zoomValue.ToString();
 
             // myWidth will be the width style attribute for the map
-            string wdth = _MapWidth.ToString();
-            if (_MapWidth <= 100) wdth += "%"; else wdth += "px";
+            string myWidth = _MapWidth.ToString();
+            if (_MapWidth <= 100) myWidth += "%"; else myWidth += "px";
 
             if (myProvider != null)
             {
@@ -771,7 +771,7 @@ namespace AlreZo
                 , true);
                 }
                 lit += "<style>.gmnoprint {height:0px}</style>";        // hide google image in map
-                lit += "<div id=\"" + myCanvasName + "\" style=\"width:" + wdth + "; height:" + _MapHeight + "px\"></div>";
+                lit += "<div id=\"" + myCanvasName + "\" style=\"width:" + myWidth + "; height:" + _MapHeight + "px\"></div>";
             }
             else                        // refac 2015-02: added addressok test for non-empty address
             {
@@ -862,7 +862,7 @@ namespace AlreZo
             }
             if (!string.IsNullOrEmpty(fieldTemplate))
             {
-                lit = "<div class=AEGMHeader style='width:" + wdth + ";" + templateStyle + "'>" + fieldTemplate + "</div>" + lit;
+                lit = "<div class=AEGMHeader style='width:" + myWidth + ";" + templateStyle + "'>" + fieldTemplate + "</div>" + lit;
             }
             if (!String.IsNullOrEmpty(header))
             {
