@@ -463,16 +463,14 @@ namespace AlreZo
             if (myProvider != null)
             {
                 dmp += "<li>Webpart is connected..";
-                PropertyDescriptorCollection propColl;
-                propColl = this.myProvider.Schema;
+                PropertyDescriptorCollection propColl = this.myProvider.Schema;
                 if (propColl != null && propColl.Count > 0 && this.myDRV != null)
                 {
                     addressok = 1;
                     if (!string.IsNullOrEmpty(address))
                     {
                         if (trace) dmp += "<br>Address not empty (1):" + HttpUtility.HtmlEncode(address) + "<br>";
-                        char[] seps = new char[] { ',' };
-                        string[] addFields = address.Split(seps);
+                        string[] addFields = address.Split(',');
                         address = "";
                         foreach (string addFieldName in addFields)
                         {
