@@ -542,13 +542,13 @@ namespace AlreZo
                                         if (lfValue.Contains(";#")) lfValue = lfValue.Substring(lfValue.IndexOf(";#") + 2);
                                         if (lfValue.StartsWith("http") && lfValue.Contains(","))
                                         {
-                                            int xxx = lfValue.IndexOf(",");
-                                            if (xxx >= 0) lfValue = lfValue.Substring(0, xxx);
+                                            int commaIndex = lfValue.IndexOf(",");
+                                            if (commaIndex >= 0) lfValue = lfValue.Substring(0, commaIndex);
                                         }
-                                        DateTime TestDate = new DateTime();
-                                        if (DateTime.TryParse(lfValue, out TestDate))
+                                        DateTime testDate;
+                                        if (DateTime.TryParse(lfValue, out testDate))
                                         {
-                                            lfValue = string.Format("{0:d}",TestDate);
+                                            lfValue = string.Format("{0:d}",testDate);
                                         }
                                         fieldTemplate = fieldTemplate.Replace("{" + prop.DisplayName + "}", HttpUtility.HtmlEncode(lfValue));
                                     }
@@ -559,17 +559,17 @@ namespace AlreZo
                     }
                     if (!string.IsNullOrEmpty(fieldTemplate))
                     {
-                        int xx = -1;
+                        int fieldStart = -1;
                         do
                         {
-                            xx = fieldTemplate.IndexOf("{");
-                            if (xx >= 0)
+                            fieldStart = fieldTemplate.IndexOf("{");
+                            if (fieldStart >= 0)
                             {
-                                int yy = fieldTemplate.IndexOf("}", xx + 1);
-                                if (yy > 0) fieldTemplate = fieldTemplate.Substring(0, xx) + fieldTemplate.Substring(yy + 1);
-                                else fieldTemplate = fieldTemplate.Substring(0, xx);
+                                int fieldEnd = fieldTemplate.IndexOf("}", fieldStart + 1);
+                                if (fieldEnd > 0) fieldTemplate = fieldTemplate.Substring(0, fieldStart) + fieldTemplate.Substring(fieldEnd + 1);
+                                else fieldTemplate = fieldTemplate.Substring(0, fieldStart);
                             }
-                        } while (xx >= 0);
+                        } while (fieldStart >= 0);
                     }
 
                 }
