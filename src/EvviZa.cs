@@ -784,7 +784,7 @@ namespace AlreZo
                     // First, use geocoding service to get the lat and lon of the current address
                     try
                     {
-                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http" + https + "://maps.googleapis.com/maps/api/geocode/xml?address=" +
+                        WebRequest request = WebRequest.Create("http" + https + "://maps.googleapis.com/maps/api/geocode/xml?address=" +
                             Uri.EscapeDataString(address) + "&sensor=false");
                         WebResponse response = request.GetResponse();
                         System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream());
@@ -835,8 +835,8 @@ namespace AlreZo
                     // We have now the lat and lon from the address either specified in the web part property
                     // or from the geocoding service
                     // Now, we can generate the static map image and the link to the geoogle maps page
-                    string myLat = (lat.ToString().Replace(",", "."));
-                    string myLon = (lon.ToString().Replace(",", "."));
+                    string myLat = lat.ToString().Replace(",", ".");
+                    string myLon = lon.ToString().Replace(",", ".");
                     lit += "<a href='http" + https + "://maps.google.com/maps?q=" + myLat + "," + myLon + "' title='go to maps.google.com..' target=_blank>";
                     lit += "<img src='http" + https + "://maps.googleapis.com/maps/api/staticmap";
                     lit += "?center=" + myLat + "," + myLon;
