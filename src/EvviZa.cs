@@ -183,10 +183,10 @@ namespace AlreZo
             try
             {
                 ua = HttpContext.Current.Request.UserAgent.ToLower();
-                string uat = HttpContext.Current.Request.QueryString["useragent"];
-                if (!string.IsNullOrEmpty(uat))
+                string queryUserAgent = HttpContext.Current.Request.QueryString["useragent"];
+                if (!string.IsNullOrEmpty(queryUserAgent))
                 {
-                    ua = uat;
+                    ua = queryUserAgent;
                 }
 
                 dmp += "<br>UA=" + HttpUtility.HtmlEncode(ua);
